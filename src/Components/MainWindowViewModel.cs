@@ -430,7 +430,7 @@ namespace SalesInsightUtilityExe
         /// https://learn.microsoft.com/en-us/openspecs/windows_protocols/ms-sqlr/3006d031-ba2a-4971-8204-6c7a550c49cd
         /// </summary>
         /// <returns></returns>
-        private async Task DiscoverSqlServersAsync()
+        internal async Task DiscoverSqlServersAsync()
         {
             IsDiscovering = true;
             SqlServerNames.Clear();
@@ -496,7 +496,7 @@ namespace SalesInsightUtilityExe
         /// https://stackoverflow.com/questions/44099341/is-it-mandatory-to-mention-user-id-and-password-in-sql-connection-string-in-wind
         /// </summary>
         /// <returns></returns>
-        private async Task DiscoverDatabasesAsync()
+        internal async Task DiscoverDatabasesAsync()
         {
             if (string.IsNullOrEmpty(SelectedDatabaseServer))
             {

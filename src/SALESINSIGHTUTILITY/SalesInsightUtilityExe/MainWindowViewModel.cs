@@ -9,8 +9,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
-using SalesInsightUtilityExe.Components;
-using SalesInsightUtilityLib;
 using Azure.Storage.Blobs;
 using Microsoft.Data.SqlClient;
 using O2S.Components.PDF4NET;

@@ -7,7 +7,6 @@ using Azure.Storage.Blobs;
 using Microsoft.Data.SqlClient;
 using O2S.Components.PDF4NET;
 using O2S.Components.PDF4NET.Graphics;
-using SalesInsightUtilityExe.Commands;
 using SalesInsightUtilityExe.Models;
 using SalesInsightUtilityExe.Services;
 

@@ -10,11 +10,8 @@ using System.Windows.Media.Imaging;
 using Microsoft.Data.SqlClient;
 using O2S.Components.PDF4NET;
 using O2S.Components.PDF4NET.Graphics;
-using SalesInsightUtilityExe.Commands;
 using SalesInsightUtilityExe.Models;
 using SalesInsightUtilityExe.Services;
-using SalesInsightUtilityExe.Utilities;
-using SalesInsightUtilityExe.Views;
 using SalesInsightUtilityExe.WFDiagram;
 
 namespace SalesInsightUtilityExe
