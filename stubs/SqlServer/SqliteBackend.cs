@@ -31,13 +31,13 @@ namespace SqlServerStub
         private readonly SqliteConnection _connection;
         private readonly string _tablesQuery;
 
-        /// <summary>Opens the database file (an empty in-memory database when path is null) and registers the bridges.</summary>
+        /// <summary>Opens the database file and registers the bridges.</summary>
         public SqliteBackend(string path, string databaseName)
         {
             _connection = new SqliteConnection(new SqliteConnectionStringBuilder
             {
-                DataSource = path ?? ":memory:",
-                Mode = path == null ? SqliteOpenMode.ReadWriteCreate : SqliteOpenMode.ReadWrite,
+                DataSource = path,
+                Mode = SqliteOpenMode.ReadWrite,
                 Pooling = false
             }.ConnectionString);
             _connection.Open();
@@ -95,7 +95,7 @@ namespace SqlServerStub
             }
             catch (Exception ex)
             {
-                writer.Error(ErrorNumber(ex.Message), 1, 16, ex.Message);
+                writer.Error(50000, 1, 16, ex.Message);
                 writer.Done(finalDone, TdsTokenWriter.DoneError, 0);
                 return;
             }
@@ -163,12 +163,6 @@ namespace SqlServerStub
             }
 
             return integers && declared == "BIGINT" ? ColumnKind.BigInt : integers ? integer : dates ? ColumnKind.DateTime : text;
-        }
-
-        /// <summary>A SQL Server-like error number for a SQLite message: 208 object, 207 column, 102 syntax, else 50000.</summary>
-        private static int ErrorNumber(string message)
-        {
-            return message.Contains("no such table") ? 208 : message.Contains("no such column") ? 207 : message.Contains("syntax error") ? 102 : 50000;
         }
 
         #endregion

@@ -15,9 +15,7 @@ namespace SqlServerStub
 
         private const byte SqlBatchType = 0x01;
         private const byte RpcType = 0x03;
-        private const byte AttentionType = 0x06;
         private const byte Login7Type = 0x10;
-        private const byte EncryptNotSupported = 0x02;
 
         private readonly TdsTransport _transport;
         private readonly TdsServerSettings _settings;
@@ -39,10 +37,8 @@ namespace SqlServerStub
                 return;
             }
 
-            if (PreLogin(payload) != EncryptNotSupported)
-            {
-                _transport.StartTls(_certificate);
-            }
+            PreLogin();
+            _transport.StartTls(_certificate);
 
             if (!_transport.ReadMessage(out type, out payload) || type != Login7Type || !Login(payload))
             {
@@ -63,11 +59,6 @@ namespace SqlServerStub
                     else if (type == RpcType)
                     {
                         ExecuteRpc(new PayloadReader(payload), writer);
-                    }
-                    else if (type == AttentionType)
-                    {
-                        // Every request is answered whole, so nothing is left to cancel
-                        writer.Done(TdsTokenWriter.DoneToken, TdsTokenWriter.DoneAttention, 0);
                     }
                     else
                     {
@@ -96,28 +87,17 @@ namespace SqlServerStub
         #region Login
 
         /// <summary>
-        /// Answers PRELOGIN with version 16.0 and encryption on (required if the client offered it off, not supported only
-        /// if the client cannot encrypt); returns the encryption answer.
+        /// Answers PRELOGIN with version 16.0 and encryption on: the client's login and everything after it go over TLS.
         /// </summary>
-        private byte PreLogin(byte[] payload)
+        private void PreLogin()
         {
-            byte client = 0x00;
-            for (int i = 0; i + 5 <= payload.Length && payload[i] != 0xFF; i += 5)
-            {
-                int offset = (payload[i + 1] << 8) | payload[i + 2];
-                client = payload[i] == 0x01 && offset < payload.Length ? payload[offset] : client;
-            }
-
-            byte answer = client == EncryptNotSupported ? EncryptNotSupported : client == 0x01 ? (byte)0x01 : (byte)0x03;
-
             // VERSION (6 bytes), ENCRYPTION, INSTOPT, THREADID (empty), MARS, terminator; then their data
             _transport.WriteMessage(TdsTransport.ResponseType, new byte[]
             {
                 0x00, 0x00, 0x1A, 0x00, 0x06, 0x01, 0x00, 0x20, 0x00, 0x01, 0x02, 0x00, 0x21, 0x00, 0x01,
                 0x03, 0x00, 0x22, 0x00, 0x00, 0x04, 0x00, 0x22, 0x00, 0x01, 0xFF,
-                16, 0, 0x03, 0xE8, 0x00, 0x00, answer, 0x00, 0x00
+                16, 0, 0x03, 0xE8, 0x00, 0x00, 0x01, 0x00, 0x00
             });
-            return answer;
         }
 
         /// <summary>
@@ -128,7 +108,6 @@ namespace SqlServerStub
         {
             string user = LoginText(payload, 40, false);
             string database = LoginText(payload, 68, false);
-            database = database.Length == 0 ? "master" : database;
             string path = database.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && !database.Contains("..") && _settings.DataFolder != null
                 ? Path.Combine(Path.GetFullPath(_settings.DataFolder), database + ".db") : null;
             var writer = new TdsTokenWriter();
@@ -139,14 +118,13 @@ namespace SqlServerStub
             {
                 writer.Error(18456, 1, 14, $"Login failed for user '{user}'.");
             }
-            else if (!File.Exists(path) && !database.Equals("master", StringComparison.OrdinalIgnoreCase))
+            else if (!File.Exists(path))
             {
                 writer.Error(4060, 1, 11, $"Cannot open database \"{database}\" requested by the login. The login failed.");
             }
             else
             {
-                // master without a file of its own is an empty in-memory database
-                _database = new SqliteBackend(File.Exists(path) ? path : null, database);
+                _database = new SqliteBackend(path, database);
                 writer.EnvChange(0x01, database, "master");
                 writer.EnvChangeCollation();
                 writer.EnvChange(0x04, TdsTransport.PacketSize.ToString(), TdsTransport.PacketSize.ToString());
@@ -176,16 +154,13 @@ namespace SqlServerStub
 
         #region RPC
 
-        /// <summary>Runs sp_executesql (ProcID 10 or by name): the statement, the @params declaration, then values bound by name.</summary>
+        /// <summary>Runs sp_executesql (sent as ProcID 10): the statement, the @params declaration, then values bound by name.</summary>
         private void ExecuteRpc(PayloadReader reader, TdsTokenWriter writer)
         {
             int nameLength = reader.UInt16();
-            string procedure = nameLength == 0xFFFF ? "#" + reader.UInt16() : reader.Unicode(nameLength);
-            if (procedure != "#10" && !procedure.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
+            if (nameLength != 0xFFFF || reader.UInt16() != 10)
             {
-                writer.Error(2812, 62, 16, $"Could not find stored procedure '{procedure}'.");
-                writer.Done(TdsTokenWriter.DoneProcToken, TdsTokenWriter.DoneError, 0);
-                return;
+                throw new NotSupportedException("The SQL Server stand-in runs no procedure but sp_executesql.");
             }
 
             reader.UInt16();
@@ -220,55 +195,26 @@ namespace SqlServerStub
             public int Int32() => BitConverter.ToInt32(_data, (_position += 4) - 4);
             public string Unicode(int characters) => Encoding.Unicode.GetString(_data, (_position += characters * 2) - characters * 2, characters * 2);
 
-            /// <summary>
-            /// INTN and BITN as long; NVARCHAR/NCHAR (PLP when nvarchar(max)) and NTEXT (statements over 4000 characters) as string.
-            /// </summary>
+            /// <summary>INTN (the ints of AddWithValue) as int; NVARCHAR (the statement and its declaration) as string.</summary>
             public object Value()
             {
                 byte type = Byte();
-                if (type == 0x26 || type == 0x68)
+                if (type == 0x26)
                 {
                     Byte();
                     int length = Byte();
-                    var bytes = new byte[8];
-                    Buffer.BlockCopy(_data, (_position += length) - length, bytes, 0, length);
-                    long number = BitConverter.ToInt64(bytes);
-                    return length == 0 ? null : length == 2 ? (short)number : length == 4 ? (int)number : number;
+                    return length == 0 ? null : (object)Int32();
                 }
 
-                if (type == 0x63)
-                {
-                    _position += 4 + 5;
-                    int length = Int32();
-                    return length < 0 ? null : Unicode(length / 2);
-                }
-
-                if (type != 0xE7 && type != 0xEF)
+                if (type != 0xE7)
                 {
                     throw new NotSupportedException($"Parameter type 0x{type:X2} is not supported by the SQL Server stand-in.");
                 }
 
-                ushort maxLength = UInt16();
+                UInt16();
                 _position += 5;
-                if (maxLength != 0xFFFF)
-                {
-                    int length = UInt16();
-                    return length == 0xFFFF ? null : Unicode(length / 2);
-                }
-
-                // PLP: total length (all ones for NULL), then chunks up to a zero-length one
-                if (BitConverter.ToUInt64(_data, (_position += 8) - 8) == ulong.MaxValue)
-                {
-                    return null;
-                }
-
-                var text = new StringBuilder();
-                for (int chunk = Int32(); chunk > 0; chunk = Int32())
-                {
-                    text.Append(Unicode(chunk / 2));
-                }
-
-                return text.ToString();
+                int characters = UInt16();
+                return characters == 0xFFFF ? null : Unicode(characters / 2);
             }
         }
 

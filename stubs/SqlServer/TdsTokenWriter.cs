@@ -29,7 +29,6 @@ namespace SqlServerStub
         public const ushort DoneMore = 0x01;
         public const ushort DoneError = 0x02;
         public const ushort DoneCount = 0x10;
-        public const ushort DoneAttention = 0x20;
 
         /// <summary>Longest nvarchar value sent inline; a column with a longer one goes as nvarchar(max).</summary>
         public const int MaxInlineChars = 4000;
