@@ -8,7 +8,7 @@ namespace SalesInsightUtilityExe
     /// </summary>
     public class RelayCommand : SimpleRelayCommand
     {
-        public RelayCommand(Func<Task> execute, Func<bool> canExecute = null)
+        public RelayCommand(Func<Task> execute, Func<bool> canExecute)
             : base(async () => await execute(), canExecute)
         {
         }

@@ -11,7 +11,7 @@ namespace SalesInsightUtilityExe
         private readonly Action _execute;
         private readonly Func<bool> _canExecute;
 
-        public SimpleRelayCommand(Action execute, Func<bool> canExecute = null)
+        public SimpleRelayCommand(Action execute, Func<bool> canExecute)
         {
             _execute = execute;
             _canExecute = canExecute;
@@ -21,7 +21,7 @@ namespace SalesInsightUtilityExe
 
         public bool CanExecute(object parameter)
         {
-            return _canExecute == null || _canExecute();
+            return _canExecute();
         }
 
         public void Execute(object parameter)

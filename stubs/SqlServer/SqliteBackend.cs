@@ -17,8 +17,7 @@ namespace SqlServerStub
         /// <summary>Date texts taken as datetime: yyyy-MM-dd with an optional time.</summary>
         private static readonly string[] DateFormats =
         {
-            "yyyy-MM-dd", "yyyy-MM-dd HH:mm", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm:ss.FFFFFFF",
-            "yyyy-MM-ddTHH:mm", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm:ss.FFFFFFF"
+            "yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm:ss.FFFFFFF"
         };
 
         private static readonly string[] IntTypes = { "INT", "INTEGER", "SMALLINT", "TINYINT" };
@@ -28,11 +27,13 @@ namespace SqlServerStub
         /// <summary>INFORMATION_SCHEMA.TABLES, bracketed or not.</summary>
         private static readonly Regex InformationSchemaTables = new Regex(@"\[?INFORMATION_SCHEMA\]?\s*\.\s*\[?TABLES\]?", RegexOptions.IgnoreCase);
 
+        /// <summary>INFORMATION_SCHEMA.TABLES as a subquery over sqlite_master; names compare without case, as in SQL Server.</summary>
+        private const string TablesQuery = "(SELECT name COLLATE NOCASE AS TABLE_NAME FROM sqlite_master WHERE type = 'table')";
+
         private readonly SqliteConnection _connection;
-        private readonly string _tablesQuery;
 
         /// <summary>Opens the database file and registers the bridges.</summary>
-        public SqliteBackend(string path, string databaseName)
+        public SqliteBackend(string path)
         {
             _connection = new SqliteConnection(new SqliteConnectionStringBuilder
             {
@@ -44,11 +45,6 @@ namespace SqlServerStub
 
             // T-SQL YEAR(date) over SQLite's date texts
             _connection.CreateFunction<object, long?>("YEAR", value => TryParseDate(value as string, out DateTime date) ? date.Year : null, true);
-
-            // INFORMATION_SCHEMA.TABLES as a subquery over sqlite_master; names compare without case, as in SQL Server
-            _tablesQuery = $"(SELECT '{databaseName.Replace("'", "''")}' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name COLLATE NOCASE AS TABLE_NAME, "
-                + "CASE type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END AS TABLE_TYPE FROM sqlite_master "
-                + "WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite%')";
         }
 
         public void Dispose() => _connection.Dispose();
@@ -69,7 +65,7 @@ namespace SqlServerStub
             {
                 using (var command = _connection.CreateCommand())
                 {
-                    command.CommandText = InformationSchemaTables.Replace(sql ?? string.Empty, _tablesQuery);
+                    command.CommandText = InformationSchemaTables.Replace(sql ?? string.Empty, TablesQuery);
                     foreach (var parameter in parameters)
                     {
                         command.Parameters.AddWithValue(parameter.Key, parameter.Value ?? DBNull.Value);

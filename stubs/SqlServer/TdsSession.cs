@@ -124,7 +124,7 @@ namespace SqlServerStub
             }
             else
             {
-                _database = new SqliteBackend(path, database);
+                _database = new SqliteBackend(path);
                 writer.EnvChange(0x01, database, "master");
                 writer.EnvChangeCollation();
                 writer.EnvChange(0x04, TdsTransport.PacketSize.ToString(), TdsTransport.PacketSize.ToString());
