@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
@@ -45,6 +46,29 @@ namespace SqlServerStub
 
             // T-SQL YEAR(date) over SQLite's date texts
             _connection.CreateFunction<object, long?>("YEAR", value => TryParseDate(value as string, out DateTime date) ? date.Year : null, true);
+        }
+
+        /// <summary>
+        /// Opens the server itself, as SQL Server opens master for a login that names no database: sys.databases holds a
+        /// row for each &lt;dataFolder&gt;/X.db, with database_id from 5 (after the system databases) and state 0 (online).
+        /// </summary>
+        public static SqliteBackend Master(string dataFolder)
+        {
+            var master = new SqliteBackend(":memory:");
+            using (var command = master._connection.CreateCommand())
+            {
+                command.CommandText = "ATTACH DATABASE ':memory:' AS sys; CREATE TABLE sys.databases (name TEXT COLLATE NOCASE, database_id INT, state INT);";
+                command.ExecuteNonQuery();
+                command.CommandText = "INSERT INTO sys.databases VALUES ($name, 5 + (SELECT COUNT(*) FROM sys.databases), 0)";
+                var name = command.Parameters.Add("$name", SqliteType.Text);
+                foreach (string file in Directory.GetFiles(dataFolder, "*.db"))
+                {
+                    name.Value = Path.GetFileNameWithoutExtension(file);
+                    command.ExecuteNonQuery();
+                }
+            }
+
+            return master;
         }
 
         public void Dispose() => _connection.Dispose();

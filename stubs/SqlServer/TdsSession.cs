@@ -101,8 +101,8 @@ namespace SqlServerStub
         }
 
         /// <summary>
-        /// Checks LOGIN7's user and password against the settings and opens its database; answers ENVCHANGEs, LOGINACK
-        /// and DONE, or ERROR 18456 / 4060 and DONE with the error bit (the session then ends).
+        /// Checks LOGIN7's user and password against the settings and opens its database, or master when it names none;
+        /// answers ENVCHANGEs, LOGINACK and DONE, or ERROR 18456 / 4060 and DONE with the error bit (the session then ends).
         /// </summary>
         private bool Login(byte[] payload)
         {
@@ -118,14 +118,14 @@ namespace SqlServerStub
             {
                 writer.Error(18456, 1, 14, $"Login failed for user '{user}'.");
             }
-            else if (!File.Exists(path))
+            else if (database.Length > 0 && !File.Exists(path))
             {
                 writer.Error(4060, 1, 11, $"Cannot open database \"{database}\" requested by the login. The login failed.");
             }
             else
             {
-                _database = new SqliteBackend(path);
-                writer.EnvChange(0x01, database, "master");
+                _database = database.Length > 0 ? new SqliteBackend(path) : SqliteBackend.Master(_settings.DataFolder);
+                writer.EnvChange(0x01, database.Length > 0 ? database : "master", "master");
                 writer.EnvChangeCollation();
                 writer.EnvChange(0x04, TdsTransport.PacketSize.ToString(), TdsTransport.PacketSize.ToString());
                 writer.LoginAck();
