@@ -161,7 +161,7 @@ namespace SalesInsightUtilityExe
 
                     // Calculate bar height and position
                     double barHeight = ((double)count / maxCount) * chartInnerHeight;
-                    double barX = chartStartX + (i * barSpacing) + (barSpacing - barWidth) / 2;
+                    double barX = chartStartX + ((year - minYear) * barSpacing) + (barSpacing - barWidth) / 2;
                     double barY = chartStartY + chartInnerHeight - barHeight;
 
                     // Draw bar with better styling
@@ -576,6 +576,17 @@ namespace SalesInsightUtilityExe
 
         private void ParseSqlServerResponse(string response)
         {
+            // A host with several instances answers with one record each, every record ending in ";;"
+            string[] records = response.Split(new[] { ";;" }, StringSplitOptions.RemoveEmptyEntries);
+            if (records.Length > 1)
+            {
+                foreach (string record in records)
+                {
+                    ParseSqlServerResponse(record);
+                }
+                return;
+            }
+
             // Response format: ServerName;<server_name>;InstanceName;<instance_name>;<key1>;<value1>;<key2>;<value2>;...
             string[] parts = response.Split(';');
             string serverName = null;

@@ -139,7 +139,7 @@ namespace SalesInsightUtilityExe
                     }
 
                     // Draw cells
-                    PDFBrush nameBgBrush = isRecognized ? recognizedBrush : unrecognizedBrush;
+                    PDFBrush nameBgBrush = isRecognized ? recognizedBrush : rowCount % 2 == 1 ? alternateBrush : unrecognizedBrush;
 
                     page.Canvas.DrawRectangle(nameBgBrush, tableX, yPosition, totalTableWidth, 20);
 

@@ -179,7 +179,7 @@ namespace SalesInsightUtilityExe
                 page.Canvas.DrawRectangle(alternateBrush, tableStartX, yPosition, tableWidth, 20);
             }
 
-            var brush = item.IsRecognized ? recognizedBrush : unrecognizedBrush;
+            var brush = item.IsRecognized ? recognizedBrush : rowCount % 2 == 1 ? alternateBrush : unrecognizedBrush;
             page.Canvas.DrawRectangle(brush, tableStartX, yPosition, tableWidth, 20);
             
             double rowTextY = yPosition + 5;

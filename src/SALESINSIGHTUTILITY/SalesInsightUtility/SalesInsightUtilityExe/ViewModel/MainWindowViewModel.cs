@@ -679,7 +679,7 @@ namespace SalesInsightUtilityExe
                                 MessageBoxButton.OK,
                                 MessageBoxImage.Error);
                         });
-                        throw;
+                        ProgressValue = 0;
                     }
                     catch (Exception ex)
                     {
@@ -691,7 +691,7 @@ namespace SalesInsightUtilityExe
                                 MessageBoxButton.OK,
                                 MessageBoxImage.Error);
                         });
-                        throw;
+                        ProgressValue = 0;
                     }
                 }
             }
