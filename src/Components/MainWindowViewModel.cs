@@ -577,7 +577,7 @@ namespace SalesInsightUtilityExe
         private void ParseSqlServerResponse(string response)
         {
             // A host with several instances answers with one record each, every record ending in ";;"
-            string[] records = response.Split(new[] { ";;" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] records = response.Split(";;", StringSplitOptions.RemoveEmptyEntries);
             if (records.Length > 1)
             {
                 foreach (string record in records)

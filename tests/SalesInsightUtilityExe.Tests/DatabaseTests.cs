@@ -66,6 +66,7 @@ namespace SalesInsightUtilityExe.Tests
             Assert.Contains("AP Invoices (1) Approve (2) 2 06/01/2021 07/15/2021 Scan (1) 1 03/14/2019 03/14/2019 Post (3) 1 11/30/2024 11/30/2024 "
                 + "Legal Contracts (2) Review (1) 1 02/02/2024 02/02/2024", pages[4]);
             Assert.Contains("2019 2021 2024", pages[5]);
+
             // The years stand on a time axis: 2021 two years and 2024 five years after 2019
             Assert.Equal(2.0 / 5, (yearX[1] - yearX[0]) / (yearX[2] - yearX[0]), 2);
 
