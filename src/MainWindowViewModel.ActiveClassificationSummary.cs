@@ -186,8 +186,8 @@ namespace SalesInsightUtilityExe
 
             page.Canvas.DrawString(item.ActiveClassificationName, dataFont, blackBrush, tableStartX + 5, rowTextY);
 
-            var brush2 = item.IsRecognized ? recognizedDarkBrush : unrecognizedDarkBrush;
-            page.Canvas.DrawRectangle(brush2, tableStartX + activeClassNameColWidth, yPosition, modelColWidth, 20);
+            var modelBrush = item.IsRecognized ? recognizedDarkBrush : unrecognizedDarkBrush;
+            page.Canvas.DrawRectangle(modelBrush, tableStartX + activeClassNameColWidth, yPosition, modelColWidth, 20);
             page.Canvas.DrawString(item.IsRecognized ? "Yes" : "No", dataFont, whiteBrush, tableStartX + activeClassNameColWidth + 5, rowTextY);
 
             var rightAlignOpts = new PDFStringLayoutOptions();

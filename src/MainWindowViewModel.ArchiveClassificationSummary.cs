@@ -31,8 +31,8 @@ namespace SalesInsightUtilityExe
                 PDFFixedDocument document = _currentPdfDocument;
                 PDFPage page = document.Pages.Add();
 
-                PDFStandardFont separatorFont = new PDFStandardFont(PDFStandardFontFace.Helvetica, 20);
-                separatorFont.Bold = true;
+                PDFStandardFont titleFont = new PDFStandardFont(PDFStandardFontFace.Helvetica, 20);
+                titleFont.Bold = true;
 
                 // Add table headers
                 PDFStandardFont headerFont = new PDFStandardFont(PDFStandardFontFace.Helvetica, 8);
@@ -55,7 +55,7 @@ namespace SalesInsightUtilityExe
                 double yPosition = 50;
 
                 // Page title
-                page.Canvas.DrawString("Archive Classification Summary", separatorFont, blackBrush, margin, yPosition);
+                page.Canvas.DrawString("Archive Classification Summary", titleFont, blackBrush, margin, yPosition);
                 yPosition += 40;
 
                 // Get document class summary data with classification mapping
@@ -147,8 +147,8 @@ namespace SalesInsightUtilityExe
                     page.Canvas.DrawString(className, dataFont, blackBrush, tableX + 5, cellTextY);
 
                     // Recognized column
-                    PDFBrush brush2 = isRecognized ? recognizedDarkBrush : unrecognizedDarkBrush;
-                    page.Canvas.DrawRectangle(brush2, tableX + firstColWidth, yPosition, recognizedColWidth, 20);
+                    PDFBrush modelBrush = isRecognized ? recognizedDarkBrush : unrecognizedDarkBrush;
+                    page.Canvas.DrawRectangle(modelBrush, tableX + firstColWidth, yPosition, recognizedColWidth, 20);
                     page.Canvas.DrawString(isRecognized ? "Yes" : "No", dataFont, whiteBrush, tableX + firstColWidth + 5, cellTextY);
 
                     yPosition += 20;

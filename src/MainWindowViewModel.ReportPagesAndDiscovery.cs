@@ -364,9 +364,9 @@ namespace SalesInsightUtilityExe
                         double imageWidth = workflowImage.Width;
                         double imageHeight = workflowImage.Height;
 
-                        double wrt = pageWidth / imageWidth;
-                        double wrtHeight = pageHeight / imageHeight;
-                        double scalingFactor = Math.Min(wrt, wrtHeight);
+                        double widthRatio = pageWidth / imageWidth;
+                        double heightRatio = pageHeight / imageHeight;
+                        double scalingFactor = Math.Min(widthRatio, heightRatio);
 
                         if (scalingFactor < 1.0)
                         {
@@ -382,8 +382,8 @@ namespace SalesInsightUtilityExe
 
                             // Recalculate scaling for new page
                             pageHeight = page.Height - yPosition - margin;
-                            wrtHeight = pageHeight / workflowImage.Height;
-                            scalingFactor = Math.Min(wrt, wrtHeight);
+                            heightRatio = pageHeight / workflowImage.Height;
+                            scalingFactor = Math.Min(widthRatio, heightRatio);
 
                             imageWidth = workflowImage.Width;
                             imageHeight = workflowImage.Height;

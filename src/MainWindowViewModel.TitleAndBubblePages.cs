@@ -133,15 +133,15 @@ namespace SalesInsightUtilityExe
                 string newestDocumentMMYYYY = await GetNewestDocumentDate(connection);
 
                 var activeClassData = await GetActiveClassificationData(connection);
-                int activeTotal = activeClassData.Item1;
-                int activeRecognized = activeClassData.Item2;
+                int activeTotal = activeClassData.activeCount;
+                int activeRecognized = activeClassData.recognizedCount;
 
                 var archiveClassData = await GetArchiveClassificationData(connection);
-                int recognizedArchive = archiveClassData.Item2;
-                int totalArchive = archiveClassData.Item1;
+                int recognizedArchive = archiveClassData.recognizedCount;
+                int totalArchive = archiveClassData.archiveCount;
 
                 int unknownClassification = activeTotal - activeRecognized;
-                int unkownArchiveClassification = totalArchive - recognizedArchive;
+                int unknownArchiveClassification = totalArchive - recognizedArchive;
 
 
                 //:: Start Drawing Bubbles and Text -------------------
@@ -303,7 +303,7 @@ namespace SalesInsightUtilityExe
                 mainOptions = CreateMainStringLayoutOptions(row4Col3Bubble);
                 subOptions = CreateSubStringLayoutOptions(row4Col3Bubble);
 
-                page.Canvas.DrawString($"{unkownArchiveClassification}", soaMainBlack, mainOptions);
+                page.Canvas.DrawString($"{unknownArchiveClassification}", soaMainBlack, mainOptions);
                 page.Canvas.DrawString("Unknown\nLegacy Archive", soaSubBlack, subOptions);
 
                 return;

@@ -35,29 +35,29 @@ namespace SalesInsightUtilityExe
                         // 2. Create an image from the workflow diagram.
                         // 3. Convert the image to a PDF image and return the result.
                         //
-                        List<DWorkflowDesignerPieceStepViewModel> workflowSteps2 = new List<DWorkflowDesignerPieceStepViewModel>();
+                        List<DWorkflowDesignerPieceStepViewModel> stepViewModels = new List<DWorkflowDesignerPieceStepViewModel>();
                         bool isVersion7OrHigher = ParseDatabaseVersion(databaseInfo.DBVersion) >= new Version(7, 0);
 
                         for (int i = 0; i < workflowSteps.Count; i++)
                         {
                             if (workflowSteps[i].RouteNum != 0 || !isVersion7OrHigher)
                             {
-                                var value = new DWorkflowDesignerPieceStepViewModel(workflowSteps[i].TypeID);
-                                value.Icon = workflowSteps[i].Icon;
-                                value.StepName = workflowSteps[i].StepName;
-                                value.Migrate = "?";
-                                value.NewStop = workflowSteps[i].NewStop;
-                                value.NextStop = workflowSteps[i].NextStop;
-                                value.RouteNum = workflowSteps[i].RouteNum;
+                                var stepViewModel = new DWorkflowDesignerPieceStepViewModel(workflowSteps[i].TypeID);
+                                stepViewModel.Icon = workflowSteps[i].Icon;
+                                stepViewModel.StepName = workflowSteps[i].StepName;
+                                stepViewModel.Migrate = "?";
+                                stepViewModel.NewStop = workflowSteps[i].NewStop;
+                                stepViewModel.NextStop = workflowSteps[i].NextStop;
+                                stepViewModel.RouteNum = workflowSteps[i].RouteNum;
 
-                                value.SizeX = AdjustXtoPixels(workflowSteps[i].SizeX);
-                                value.SizeY = AdjustYtoPixels(workflowSteps[i].SizeY);
-                                value.StartX = AdjustXtoPixels(workflowSteps[i].StartX);
-                                value.StartY = AdjustYtoPixels(workflowSteps[i].StartY);
+                                stepViewModel.SizeX = AdjustXtoPixels(workflowSteps[i].SizeX);
+                                stepViewModel.SizeY = AdjustYtoPixels(workflowSteps[i].SizeY);
+                                stepViewModel.StartX = AdjustXtoPixels(workflowSteps[i].StartX);
+                                stepViewModel.StartY = AdjustYtoPixels(workflowSteps[i].StartY);
 
-                                value.TypeID = workflowSteps[i].TypeID;
+                                stepViewModel.TypeID = workflowSteps[i].TypeID;
 
-                                workflowSteps2.Add(value);
+                                stepViewModels.Add(stepViewModel);
                             }
                         }
 
@@ -65,7 +65,7 @@ namespace SalesInsightUtilityExe
 
                         var viewModel = new DWorkflowItemDesignerViewModel();
                         editorView.DataContext = viewModel;
-                        viewModel.WorkflowSteps = new ObservableCollection<DWorkflowDesignerPieceStepViewModel>(workflowSteps2);
+                        viewModel.WorkflowSteps = new ObservableCollection<DWorkflowDesignerPieceStepViewModel>(stepViewModels);
                         viewModel.Refresh();
 
                         var imageWidth = viewModel.FindWidth();

@@ -531,12 +531,12 @@ namespace SalesInsightUtilityExe
                 int newHeight = source.PixelHeight + borderThickness * 2;
 
                 // Get DPI scale from source
-                double dpiX = source.DpiX / 96.0;
+                double dpiScale = source.DpiX / 96.0;
 
                 // Get source dimensions in device-independent units
-                double sourceWidthInPoints = source.PixelWidth / dpiX;
-                double sourceHeightInPoints = source.PixelHeight / dpiX;
-                double borderInPoints = borderThickness / dpiX;
+                double sourceWidthInPoints = source.PixelWidth / dpiScale;
+                double sourceHeightInPoints = source.PixelHeight / dpiScale;
+                double borderInPoints = borderThickness / dpiScale;
 
                 RenderTargetBitmap result = new RenderTargetBitmap(newWidth, newHeight, source.DpiX, source.DpiY, System.Windows.Media.PixelFormats.Pbgra32);
 

@@ -439,17 +439,17 @@ namespace SalesInsightUtilityExe
             try
             {
                 // Check if "System" table exists
-                bool systemTableWithVersionExists = false;
+                bool systemTableExists = false;
                 using (var command = new SqlCommand(@"
                     SELECT COUNT(*) 
                     FROM INFORMATION_SCHEMA.TABLES 
                     WHERE TABLE_NAME = 'System'", connection))
                 {
                     var result = await command.ExecuteScalarAsync();
-                    systemTableWithVersionExists = result != null && Convert.ToInt32(result) > 0;
+                    systemTableExists = result != null && Convert.ToInt32(result) > 0;
                 }
 
-                if (!systemTableWithVersionExists)
+                if (!systemTableExists)
                 {
                     return false; // System table not found
                 }
@@ -581,9 +581,9 @@ namespace SalesInsightUtilityExe
             try
             {
                 // Step 1: Initialize report
-                string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+                string documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
                 string fileName = $"DatabaseAnalysis_{SelectedDatabase}_{DateTime.Now:yyyyMMdd_HHmmss}.pdf";
-                reportFilePath = System.IO.Path.Combine(desktopPath, fileName);
+                reportFilePath = System.IO.Path.Combine(documentsPath, fileName);
                 
                 ProgressValue = 5;
                 await Task.Delay(200);
