@@ -29,7 +29,7 @@ namespace SalesInsightUtilityExe
                     {
                         if (await reader.ReadAsync())
                         {
-                            var dbInfo = new Models.DatabaseInfo
+                            return new Models.DatabaseInfo
                             {
                                 CompanyName = reader["Company"] != DBNull.Value ? reader["Company"].ToString().Trim() : "Unknown Company",
                                 ApplicationName = reader["ApplicationName"] != DBNull.Value ? reader["ApplicationName"].ToString().Trim() : "Unknown",
@@ -37,8 +37,6 @@ namespace SalesInsightUtilityExe
                                 DBVersionEnh = reader["DBVersionEnh"] != DBNull.Value ? reader["DBVersionEnh"].ToString().Trim() : string.Empty,
                                 SharedPath = reader["SharedPath"] != DBNull.Value ? reader["SharedPath"].ToString().Trim() : string.Empty
                             };
-                            
-                            return dbInfo;
                         }
                     }
                 }
@@ -311,8 +309,7 @@ namespace SalesInsightUtilityExe
                         var result = await command.ExecuteScalarAsync();
                         if (result != null && result != DBNull.Value)
                         {
-                            int count = Convert.ToInt32(result);
-                            return count.ToString();
+                            return Convert.ToInt32(result).ToString();
                         }
                     }
                 }
@@ -363,8 +360,7 @@ namespace SalesInsightUtilityExe
                     var result = await command.ExecuteScalarAsync();
                     if (result != null && result != DBNull.Value)
                     {
-                        long count = Convert.ToInt64(result);
-                        return count.ToString("N0"); // Format with commas
+                        return Convert.ToInt64(result).ToString("N0"); // Format with commas
                     }
                 }
                 return "0";
@@ -388,8 +384,7 @@ namespace SalesInsightUtilityExe
                     var result = await command.ExecuteScalarAsync();
                     if (result != null && result != DBNull.Value)
                     {
-                        DateTime dateTime = Convert.ToDateTime(result);
-                        return dateTime.ToString("MM/yyyy"); // Format: 12/2024
+                        return Convert.ToDateTime(result).ToString("MM/yyyy"); // Format: 12/2024
                     }
                 }
                 return "";
@@ -413,8 +408,7 @@ namespace SalesInsightUtilityExe
                     var result = await command.ExecuteScalarAsync();
                     if (result != null && result != DBNull.Value)
                     {
-                        DateTime dateTime = Convert.ToDateTime(result);
-                        return dateTime.ToString("MM/yyyy"); // Format: 12/2024
+                        return Convert.ToDateTime(result).ToString("MM/yyyy"); // Format: 12/2024
                     }
                 }
                 return "";
@@ -459,9 +453,7 @@ namespace SalesInsightUtilityExe
                     }
                 }
                 
-                int totalCount = _activeClassifications.Count;
-                
-                return (totalCount, recognizedCount);
+                return (_activeClassifications.Count, recognizedCount);
             }
             catch (SqlException)
             {
@@ -502,9 +494,7 @@ namespace SalesInsightUtilityExe
                     }
                 }
                 
-                int totalCount = _archiveClassifications.Count;
-                
-                return (totalCount, recognizedCount);
+                return (_archiveClassifications.Count, recognizedCount);
             }
             catch (SqlException)
             {

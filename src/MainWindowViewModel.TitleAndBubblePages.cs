@@ -41,12 +41,11 @@ namespace SalesInsightUtilityExe
                 var tTitleServerFontOptions = new PDFStandardFont(PDFStandardFontFace.Helvetica, 12);
 
                 page.Canvas.DrawString(databaseInfo.CompanyName ?? "", tPageTitleFontOptions, new PDFBrush(), 50, 50 + titleFromTop);
-                page.Canvas.DrawString($"MetaViewer Sales Insight Report", tTitleFontOptions, new PDFBrush(), 50, 100 + titleFromTop);
+                page.Canvas.DrawString("MetaViewer Sales Insight Report", tTitleFontOptions, new PDFBrush(), 50, 100 + titleFromTop);
 
                 page.Canvas.DrawString($"Server: {SelectedDatabaseServer}", tTitleServerFontOptions, new PDFBrush(), 50, 135 + titleFromTop);
                 page.Canvas.DrawString($"Database: {SelectedDatabase}", tTitleServerFontOptions, new PDFBrush(), 50, 152 + titleFromTop);
-                page.Canvas.DrawString(DateTime.Now.ToString("MM/dd/yyyy") ?? "", tTitleDateFontOptions, new PDFBrush(), 50, 180 + titleFromTop);
-                return;
+                page.Canvas.DrawString(DateTime.Now.ToString("MM/dd/yyyy"), tTitleDateFontOptions, new PDFBrush(), 50, 180 + titleFromTop);
             });
         }
 
@@ -305,8 +304,6 @@ namespace SalesInsightUtilityExe
 
                 page.Canvas.DrawString($"{unknownArchiveClassification}", soaMainBlack, mainOptions);
                 page.Canvas.DrawString("Unknown\nLegacy Archive", soaSubBlack, subOptions);
-
-                return;
             });
         }
 
@@ -329,7 +326,7 @@ namespace SalesInsightUtilityExe
                 HorizontalAlign = PDFStringHorizontalAlign.Center,
                 VerticalAlign = PDFStringVerticalAlign.Top,
                 X = bubble.X,
-                Y = bubble.Y + bubble.Height / 2 + (double)bubbleTextSpacing,
+                Y = bubble.Y + bubble.Height / 2 + bubbleTextSpacing,
                 Width = bubble.Width,
                 Height = bubble.Height - bubble.Height / 2
             };
@@ -341,7 +338,7 @@ namespace SalesInsightUtilityExe
                 HorizontalAlign = PDFStringHorizontalAlign.Center,
                 VerticalAlign = PDFStringVerticalAlign.Top,
                 X = bubble.X,
-                Y = bubble.Y + bubble.Height / 2 + (double)bubbleTextSpacing * 1.5,
+                Y = bubble.Y + bubble.Height / 2 + bubbleTextSpacing * 1.5,
                 Width = bubble.Width,
                 Height = bubble.Height - bubble.Height / 2
             };

@@ -618,8 +618,7 @@ namespace SalesInsightUtilityExe
                     encoder.Save(stream);
                     stream.Position = 0;
 
-                    PDFImage pdfImage = new PDFImage(stream);
-                    return pdfImage;
+                    return new PDFImage(stream);
                 }
             }
             catch (Exception)

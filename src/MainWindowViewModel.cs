@@ -580,7 +580,7 @@ namespace SalesInsightUtilityExe
 
             try
             {
-                // Step 1: Initialize report
+                // Initialize report
                 string documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
                 string fileName = $"DatabaseAnalysis_{SelectedDatabase}_{DateTime.Now:yyyyMMdd_HHmmss}.pdf";
                 reportFilePath = System.IO.Path.Combine(documentsPath, fileName);
@@ -588,7 +588,7 @@ namespace SalesInsightUtilityExe
                 ProgressValue = 5;
                 await Task.Delay(200);
 
-                // Step 2: Connect to database and retrieve DBVersion
+                // Connect to database and retrieve DBVersion
                 var connectionBuilder = new SqlConnectionStringBuilder
                 {
                     DataSource = SelectedDatabaseServer,
@@ -658,7 +658,7 @@ namespace SalesInsightUtilityExe
                         ProgressValue = 90;
                         await Task.Delay(200);
 
-                        // Step 6: Upload to Azure Blob Storage
+                        // Upload to Azure Blob Storage
                         azureBlobUrl = await UploadToAzureBlobStorage(reportFilePath, fileName, databaseInfo.CompanyName);
                         ProgressValue = 100;
                         await Task.Delay(200);
