@@ -32,7 +32,7 @@ namespace SalesInsightUtilityExe
                 PDFFixedDocument pdfDoc = _currentPdfDocument;
                 PDFPage page = pdfDoc.Pages.Add();
 
-                // Define fonts and brushes with improved styling
+                // Define fonts and brushes
                 var titleFont = new PDFStandardFont(PDFStandardFontFace.Helvetica, 20);
                 titleFont.Bold = true;
                 var labelFont = new PDFStandardFont(PDFStandardFontFace.Helvetica, 8);
@@ -46,12 +46,12 @@ namespace SalesInsightUtilityExe
                 var oldBrush = new PDFBrush(new PDFRgbColor(68, 114, 196));         // Blue for old (8-30 years)
                 var veryOldBrush = new PDFBrush(new PDFRgbColor(238, 0, 0));        // Red for very old (>30 years)
 
-                // Improved layout variables
+                // Layout variables
                 double margin = 50;
                 double yPosition = 50;
                 double pageWidth = page.Width;
 
-                // Draw title with better positioning
+                // Draw title
                 page.Canvas.DrawString("Document Count by Year", titleFont, blackBrush, margin, yPosition);
                 yPosition += 50;
 
@@ -164,7 +164,7 @@ namespace SalesInsightUtilityExe
                     double barX = chartStartX + ((year - minYear) * barSpacing) + (barSpacing - barWidth) / 2;
                     double barY = chartStartY + chartInnerHeight - barHeight;
 
-                    // Draw bar with better styling
+                    // Draw bar
                     page.Canvas.DrawRectangle(barBrush, barX, barY, barWidth, barHeight);
 
                     // Draw year label for every fifth year or selected years to avoid crowding
@@ -191,7 +191,7 @@ namespace SalesInsightUtilityExe
                     }
                 }
 
-                // Draw improved legend
+                // Draw legend
                 double legendY = chartY + chartHeight + 30;
                 double legendX = margin;
                 double colorBoxSize = 12;

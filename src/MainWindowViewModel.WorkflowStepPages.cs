@@ -62,7 +62,7 @@ namespace SalesInsightUtilityExe
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         var stepViewModels = new List<DWorkflowDesignerPieceStepViewModel>();
-                        // Add workflow steps to the new primitive view using proper ViewModel
+                        // Add a designer step view model for each workflow step
                         foreach (var workflowStep in workflowSteps)
                         {
                             // Skip pre-workflow (RouteNum=0) for V7+ databases
